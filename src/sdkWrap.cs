@@ -7,13 +7,13 @@ unsafe internal partial class Module
 {
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
 	[SpecialName]
-	public static extern CCamera* CCameraConstruct(CCamera* _this);
+	public static partial CCamera* CCameraConstruct(CCamera* _this);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
-	public static extern void CCameraDestruct(CCamera* _this);
+	public static partial void CCameraDestruct(CCamera* _this);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
-	public static extern void CameraConnect(CCamera* pCamera);
+	public static partial void CameraConnect(CCamera* pCamera);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
 	public static extern uint CameraRequest(CCamera* _this, uint nParam1, uint nParam2, uint nParam3);
@@ -22,27 +22,34 @@ unsafe internal partial class Module
 	public static extern uint GetCameraError(CCamera* _this);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
-	public static extern int GetReleaseData(CCamera* _this, uint m_hSource, uint NumData, sbyte* szSavePath);
+	public static partial int GetReleaseData(CCamera* _this, uint m_hSource, uint NumData, sbyte* szSavePath);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt", EntryPoint = "free")]
 	public static extern void delete(void* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt", EntryPoint = "malloc")]
 	public static extern void* @new(uint n);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32")]
 	public static extern int CloseHandle(void* hObject);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32")]
 	public static extern int WriteFile(void* hFile, void* lpBuffer, uint nNumberOfBytesToWrite, uint* lpNumberOfBytesWritten, _OVERLAPPED* lpOverlapped);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32")]
 	public static extern void* CreateFileA(sbyte* lpFileName, uint dwDesiredAccess, uint dwShareMode, _SECURITY_ATTRIBUTES* lpSecurityAttributes, uint dwCreationDisposition, uint dwFlagsAndAttributes, void* hTemplateFile);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32")]
 	public static extern uint GetLastError();
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32")]
 	public static extern uint SetFilePointer(void* hFile, int lDistanceToMove, int* lpDistanceToMoveHigh, uint dwMoveMethod);
 
 	public static unsafe int CreateMyMemStream(cdStream* pStream, uint dwSize)
@@ -150,14 +157,14 @@ unsafe internal partial class Module
 			nCopied++;
 		}
 		while (c != 0);
-		*(int*)pStream = (int)p;
-		int* pFuncs = (int*)pStream;
-		pFuncs[2] = (int)FilCloseProc;
-		pFuncs[1] = (int)FilOpenProc;
-		pFuncs[3] = (int)FilReadProc;
-		pFuncs[5] = (int)FilSeekProc;
-		pFuncs[6] = (int)FilTellProc;
-		pFuncs[4] = (int)FilWriteProc;
+		*(nint*)pStream = (nint)p;
+		nint* pFuncs = (nint*)pStream;
+		pFuncs[2] = (nint)FilCloseProc;
+		pFuncs[1] = (nint)FilOpenProc;
+		pFuncs[3] = (nint)FilReadProc;
+		pFuncs[5] = (nint)FilSeekProc;
+		pFuncs[6] = (nint)FilTellProc;
+		pFuncs[4] = (nint)FilWriteProc;
 		return 1;
 	}
 
@@ -167,9 +174,9 @@ unsafe internal partial class Module
 		if (pFilStreamData != null)
 		{
 			delete(pFilStreamData);
-			*(int*)pStream = 0;
+			*(nint*)pStream = 0;
 		}
-		int* pFuncs = (int*)pStream;
+		nint* pFuncs = (nint*)pStream;
 		pFuncs[2] = 0;
 		pFuncs[1] = 0;
 		pFuncs[3] = 0;
@@ -178,12 +185,16 @@ unsafe internal partial class Module
 		pFuncs[4] = 0;
 	}
 
-	public static unsafe void _ReadMyFilStream(uint contextH, void* pBuf, uint* pBufsize, uint* pErr)
+	public static unsafe void _ReadMyFilStream(nint contextH, void* pBuf, uint* pBufsize, uint* pErr)
 	{
+		void* hFile = (void*)((tagFilStreamData*)contextH)->m_hFile;
+		*pErr = ReadFile(hFile, pBuf, *pBufsize, pBufsize, null) != 0 ? 0 : GetLastError();
 	}
 
-	public static unsafe void _WriteMyFilStream(uint contextH, void* pBuf, uint* pBufsize, uint* pErr)
+	public static unsafe void _WriteMyFilStream(nint contextH, void* pBuf, uint* pBufsize, uint* pErr)
 	{
+		void* hFile = (void*)((tagFilStreamData*)contextH)->m_hFile;
+		*pErr = WriteFile(hFile, pBuf, *pBufsize, pBufsize, null) != 0 ? 0 : GetLastError();
 	}
 
 	public static unsafe void* CCameraDeletingDestructor(CCamera* _this, uint n)
