@@ -140,7 +140,7 @@ unsafe internal partial class Module
 		long nPos = offset + (whence == 1 ? p->m_nPos : whence == 2 ? p->m_nSize : 0L);
 		if (nPos < 0 || nPos > p->m_nSize)
 		{
-			*pErr = 131; // ERROR_NEGATIVE_SEEK
+			*pErr = 25; // ERROR_SEEK: before the start or past the end
 			return;
 		}
 		p->m_nPos = (uint)nPos;

@@ -6,7 +6,7 @@ using System.Text;
 // nint, since Mono crashes on a struct field of function-pointer type.
 internal struct cdStream
 {
-	public const uint ReadPermission = 1, WritePermission = 2;
+	public const uint WritePermission = 2;
 	public nint contextH, OpenProc, CloseProc, ReadProc, WriteProc, SeekProc, TellProc;
 }
 
