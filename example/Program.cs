@@ -11,9 +11,9 @@ unsafe class Program
 		var camera = new AlneNo.Camera();
 		camera.Start();
 		IntPtr szSavePath = Marshal.StringToHGlobalAnsi(args[0]);
-		camera.GetReleaseData(1, 2, (sbyte*)szSavePath);
+		int saved = camera.GetReleaseData(1, 2, (sbyte*)szSavePath);
 		Marshal.FreeHGlobal(szSavePath);
 		camera.Dispose();
-		Console.WriteLine(File.Exists(args[0]) ? $"saved {new FileInfo(args[0]).Length} bytes to {args[0]}" : "nothing was saved");
+		Console.WriteLine(saved == 1 ? $"saved {new FileInfo(args[0]).Length} bytes to {args[0]}" : "saving failed");
 	}
 }

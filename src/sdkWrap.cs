@@ -270,9 +270,9 @@ namespace AlneNo
 			Module.CameraConnect(this.m_camera);
 		}
 
-		public unsafe void GetReleaseData(uint m_hSource, uint NumData, sbyte* szSavePath)
+		public unsafe int GetReleaseData(uint m_hSource, uint NumData, sbyte* szSavePath)
 		{
-			Module.GetReleaseData(this.m_camera, m_hSource, NumData, szSavePath);
+			return Module.GetReleaseData(this.m_camera, m_hSource, NumData, szSavePath);
 		}
 
 		public void __dtor()

@@ -9,8 +9,9 @@ public unsafe class CameraTests
 	static bool Save(Camera camera, uint hSource, string path)
 	{
 		IntPtr szSavePath = Marshal.StringToHGlobalAnsi(path);
-		camera.GetReleaseData(hSource, 1, (sbyte*)szSavePath);
+		int saved = camera.GetReleaseData(hSource, 1, (sbyte*)szSavePath);
 		Marshal.FreeHGlobal(szSavePath);
+		Assert.Equal(File.Exists(path), saved == 1);
 		return File.Exists(path);
 	}
 
