@@ -64,11 +64,12 @@ unsafe internal partial class Module
 		if (dwSize != (uint)0)
 		{
 			// A zero size leaves the buffer null so the stream starts empty; the record from the
-			// line above is not freed when this allocation fails.
+			// line above is freed when this allocation fails.
 			void* m_BufData = @new(dwSize);
 			p->m_BufData = m_BufData;
 			if (m_BufData == null)
 			{
+				delete(p);
 				return 0;
 			}
 		}
