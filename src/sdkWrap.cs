@@ -222,34 +222,34 @@ namespace AlneNo
 		{
 			// 280 bytes are reserved for the native camera object before its constructor runs in
 			// place.
-			CCamera* initializer1 = (CCamera*)Module.@new(280u);
-			bool flag1 = false;
-			CCamera* initializer2;
+			CCamera* pMemory = (CCamera*)Module.@new(280u);
+			bool bConstructed = false;
+			CCamera* pCamera;
 			try
 			{
-				if (initializer1 != null)
+				if (pMemory != null)
 				{
-					initializer2 = Module.CCameraConstruct(initializer1);
-					flag1 = true;
+					pCamera = Module.CCameraConstruct(pMemory);
+					bConstructed = true;
 				}
 				else
 				{
 					// When allocation fails the wrapper holds null, and Start and GetReleaseData
 					// pass that null straight to the native calls.
-					initializer2 = (CCamera*)null;
-					flag1 = true;
+					pCamera = (CCamera*)null;
+					bConstructed = true;
 				}
 			}
 			finally
 			{
 				// The flag is set only after construction returns, so the raw memory is freed only
 				// if the constructor throws.
-				if (!flag1)
+				if (!bConstructed)
 				{
-					Module.delete(initializer1);
+					Module.delete(pMemory);
 				}
 			}
-			this.m_camera = initializer2;
+			this.m_camera = pCamera;
 		}
 
 		// IDisposable.Dispose
