@@ -97,10 +97,10 @@ unsafe internal partial class Module
 		tagMemStreamData* pMemStreamData = *(tagMemStreamData**)pStream;
 		if (pMemStreamData != null)
 		{
-			void* newInstance = pMemStreamData->m_BufData;
-			if (newInstance != null)
+			void* m_BufData = pMemStreamData->m_BufData;
+			if (m_BufData != null)
 			{
-				delete(newInstance);
+				delete(m_BufData);
 				pMemStreamData->m_BufData = null;
 			}
 			delete(pMemStreamData);
@@ -130,7 +130,7 @@ unsafe internal partial class Module
 
 	public static unsafe int CreateMyFilStream(cdStream* pStream, sbyte* szFileName)
 	{
-		sbyte* i;
+		sbyte* src;
 		// 260 bytes of file name followed by a 4-byte handle field, which starts as -1 so no
 		// handle is taken to be open.
 		tagFilStreamData* p = (tagFilStreamData*)@new(264u);
@@ -139,13 +139,13 @@ unsafe internal partial class Module
 			return 0;
 		}
 		*(int*)((byte*)p + 260) = -1;
-		i = szFileName;
+		src = szFileName;
 		sbyte* dst = (sbyte*)p;
 		sbyte c;
 		int nCopied = 0;
 		do
 		{
-			c = *i;
+			c = *src;
 			// The copy stops after 259 characters and writes a terminator in the 260th byte, so a
 			// longer name is cut short rather than overrunning the record.
 			if (nCopied == 259)
@@ -154,7 +154,7 @@ unsafe internal partial class Module
 			}
 			*dst = c;
 			dst++;
-			i++;
+			src++;
 			nCopied++;
 		}
 		while (c != 0);
