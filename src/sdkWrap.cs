@@ -61,7 +61,7 @@ unsafe internal partial class Module
 		{
 			return 0;
 		}
-		if (dwSize != (uint)0)
+		if (dwSize != 0)
 		{
 			// A zero size leaves the buffer null so the stream starts empty; the record from the
 			// line above is freed when this allocation fails.
@@ -78,8 +78,8 @@ unsafe internal partial class Module
 			p->m_BufData = null;
 		}
 		p->m_IntRef = 0;
-		p->m_nSize = (uint)0;
-		p->m_nPos = (uint)0;
+		p->m_nSize = 0;
+		p->m_nPos = 0;
 		p->m_nBufSize = dwSize;
 		*(int*)pStream = (int)p;
 		int* pFuncs = (int*)pStream;
@@ -138,7 +138,7 @@ unsafe internal partial class Module
 		{
 			return 0;
 		}
-		*(int*)((byte*)p + 260) = -1;
+		p->m_hFile = -1;
 		src = szFileName;
 		sbyte* dst = (sbyte*)p;
 		sbyte c;
@@ -203,7 +203,7 @@ unsafe internal partial class Module
 		Module.CCameraDestruct(_this);
 		// Bit 0 of n asks for the memory to be freed after destruction; without it only the
 		// destructor runs.
-		if ((n & (uint)1) != (uint)0)
+		if ((n & 1) != 0)
 		{
 			Module.delete(_this);
 		}
@@ -236,7 +236,7 @@ namespace AlneNo
 				{
 					// When allocation fails the wrapper holds null, and Start and GetReleaseData
 					// pass that null straight to the native calls.
-					pCamera = (CCamera*)null;
+					pCamera = null;
 					bConstructed = true;
 				}
 			}
@@ -263,7 +263,7 @@ namespace AlneNo
 				Module.CCameraDestruct(pCam);
 				Module.delete(pCam);
 			}
-			this.m_camera = (CCamera*)null;
+			this.m_camera = null;
 		}
 
 		public unsafe void Start()
